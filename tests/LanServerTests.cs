@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using MiniLobbyServer;
 using Xunit;
@@ -49,6 +50,36 @@ namespace Tests
             lock (output) return output.ToArray();
         }
 
+        private static readonly string CharacterSelect = "000011110000000000000000000000001__________2__________3__________4__________\0";
+
+        // Player i's frame: its character 10+i at 4+i, 20+i in every byte the server should not take from it.
+        private static byte[] Frame(int player, byte facing, byte loaded, byte counter)
+        {
+            var frame = Enumerable.Repeat((byte)(20 + player), 22).ToArray();
+            frame[4 + player] = (byte)(10 + player);
+            frame[10] = facing;
+            frame[12] = loaded;
+            frame[13] = counter;
+            return frame;
+        }
+
+        // Connects and reads the greeting, the character-select text and the seed.
+        private static Peer Join(out string text, out byte[] seed)
+        {
+            var peer = Peer.Connect(12345);
+            Assert.Equal("u can connect\0", Encoding.UTF8.GetString(peer.Read(14)));
+            peer.Send(Frame(0, 1, 1, 0));
+            text = Encoding.UTF8.GetString(peer.Read(77));
+            seed = peer.Read(3001);
+            return peer;
+        }
+
+        private static byte[] Tick(Peer player, byte counter)
+        {
+            player.Send(Frame(0, 1, 1, counter));
+            return player.Read(22);
+        }
+
         public void Dispose()
         {
             if (server != null && !server.HasExited)
@@ -74,6 +105,99 @@ namespace Tests
             Assert.Equal(Process.GetCurrentProcess().Id, NetworkUtils.GetProcessUsingTcpPort(port).Id);
             listener.Stop();
             Assert.Null(NetworkUtils.GetProcessUsingTcpPort(port));
+        }
+    
+        [Fact]
+        public void HostsPlayersMergingTheirFramesUntilOutOfSync()
+        {
+            StartServer("3\n");
+            WaitForLine("Waiting for 3 players to connect!");
+            var players = new[] { Peer.Connect(12345), Peer.Connect(12345), Peer.Connect(12345) };
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal("u can connect\0", Encoding.UTF8.GetString(players[i].Read(14)));
+                players[i].Send(Frame(i, 1, 1, 0));
+            }
+            var seeds = new byte[3][];
+            for (int i = 0; i < 3; i++)
+            {
+                var marked = CharacterSelect.ToCharArray();
+                marked[4 + i] = '0';
+                Assert.Equal(new string(marked), Encoding.UTF8.GetString(players[i].Read(77)));
+                seeds[i] = players[i].Read(3001);
+            }
+            Assert.Equal(seeds[0], seeds[1]);
+            Assert.Equal(seeds[0], seeds[2]);
+
+            // Bytes 10 and 12 start at 1: a player's value other than 1 replaces them, and once they are 0
+            // the next player's value replaces them whatever it is. The rest comes from the last player.
+            var facing = new byte[][] { new byte[] { 1, 0, 5 }, new byte[] { 0, 1, 1 } };
+            var loaded = new byte[][] { new byte[] { 3, 1, 1 }, new byte[] { 1, 0, 1 } };
+            var expected = new byte[][]
+            {
+                new byte[] { 1, 1, 1, 1, 10, 11, 12, 1, 1, 22, 5, 30, 3, 1, 22, 22, 1, 1, 1, 1, 0, 0 },
+                new byte[] { 1, 1, 1, 1, 10, 11, 12, 1, 1, 22, 1, 30, 1, 2, 22, 22, 1, 1, 1, 1, 0, 0 }
+            };
+            for (int tick = 0; tick < 2; tick++)
+            {
+                for (int i = 0; i < 3; i++)
+                    players[i].Send(Frame(i, facing[tick][i], loaded[tick][i], (byte)(tick + 1)));
+                foreach (var player in players)
+                    Assert.Equal(expected[tick], player.Read(22));
+            }
+
+            for (int i = 0; i < 3; i++)
+                players[i].Send(Frame(i, 1, 1, (byte)(i == 2 ? 4 : 3)));
+            WaitForLine("Out of sync!");
+            Assert.Empty(players[0].Read(22));
+        }
+
+        [Fact]
+        public void ServesSpectatorsTheRecordedTicksAtThePlayersPace()
+        {
+            StartServer("1\n");
+            WaitForLine("Waiting for 1 player to connect!");
+            var player = Join(out _, out var seed);
+            var ticks = new List<byte[]> { Tick(player, 1), Tick(player, 2) };
+
+            // Two spectators from one address, each served its own place in the recording.
+            var spectators = new[] { Join(out var text, out var spectatorSeed), Join(out _, out var secondSeed) };
+            Assert.Equal(CharacterSelect, text);
+            Assert.Equal(seed, spectatorSeed);
+            Assert.Equal(seed, secondSeed);
+            foreach (var spectator in spectators)
+            {
+                foreach (var tick in ticks)
+                {
+                    spectator.Send(Frame(0, 1, 1, 0));
+                    Assert.Equal(tick, spectator.Read(22));
+                }
+            }
+            spectators[0].Send(Frame(0, 1, 1, 0));
+            Assert.False(spectators[0].Socket.Poll(500000, SelectMode.SelectRead));
+            Assert.Equal(Tick(player, 3), spectators[0].Read(22));
+
+            player.Dispose();
+            WaitForLine("Connection lost!");
+            WaitForLine("please wait, 2 spectators are currently connected.");
+            spectators[0].Dispose();
+            WaitForLine("please wait, 1 spectators are currently connected.");
+            spectators[1].Dispose();
+            WaitForLine("No spectators are connected, but if you keep this program open people can connect and watch your last game!");
+        }
+
+        [Fact]
+        public void SavesTheSeedAndEveryTickAsAReplay()
+        {
+            StartServer("1\n");
+            WaitForLine("Waiting for 1 player to connect!");
+            var player = Join(out _, out var seed);
+            var replay = seed.Concat(Tick(player, 1)).Concat(Tick(player, 2)).ToArray();
+            player.Socket.LingerState = new LingerOption(true, 0);
+            player.Dispose();
+            WaitForLine("Connection lost!");
+            Thread.Sleep(500);
+            Assert.Equal(replay, File.ReadAllBytes(Directory.GetFiles(folder, "replay*.txt").Single()));
         }
     }
 }

@@ -1,0 +1,13 @@
+// Stand-ins for the outside programs that the lobby client and the LAN server talk to.
+//   Stubs.exe lf2 HOST PORT FRAMES CHARACTER [SKIP_AT]   the game client (GameClient.cs)
+namespace Stubs
+{
+    static class Program
+    {
+        static void Main(string[] args)
+        {
+            if (args[0] == "lf2")
+                GameClient.Run(args);
+        }
+    }
+}
