@@ -35,7 +35,7 @@ namespace LF2Lobby0._1._4_GUI
 
         public List<Tuple<string, string, int>> servers = new List<Tuple<string, string, int>>()
         {
-            new Tuple<string, string, int>("Main Server (UK)", "mainserver.example", 10000),
+            new Tuple<string, string, int>("Main Server (UK)", Settings.Default.MainServerAddress, 10000),
             new Tuple<string, string, int>("Signapore", "203.0.113.1", 10000),
             new Tuple<string, string, int>("New York", "203.0.113.2", 10000),
             new Tuple<string, string, int>("London", "203.0.113.3", 10000),

@@ -12,5 +12,14 @@ namespace LF2Lobby0._1._4_GUI.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("mainserver.example")]
+        public string MainServerAddress {
+            get {
+                return ((string)(this["MainServerAddress"]));
+            }
+        }
     }
 }
