@@ -203,7 +203,10 @@ namespace LF2Lobby0._1._4_GUI
                                     Task.Run(() =>
                                     {
                                         byte[] lf2Data = new byte[8192];
-                                        lf2 = SocketFrame.CreateListener(12345, 10).Accept();
+                                        using (var listener = SocketFrame.CreateListener(12345, 10))
+                                        {
+                                            lf2 = listener.Accept();
+                                        }
 
                                         mainServer.Send(new byte[] { (byte)Command.LF2Ready });
 
@@ -212,6 +215,11 @@ namespace LF2Lobby0._1._4_GUI
                                             try
                                             {
                                                 int lf2Length = lf2.Receive(lf2Data);
+                                                if (lf2Length == 0)
+                                                {
+                                                    // the game client has closed the connection
+                                                    throw new SocketException((int)SocketError.ConnectionReset);
+                                                }
                                                 lastLf2Packet = lf2Data.Take(lf2Length).ToArray();
 
                                                 byte[] player = new List<byte>
