@@ -1,7 +1,12 @@
 using System;
+using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using LF2Lobby0._1._4_GUI;
@@ -14,12 +19,16 @@ namespace Tests
     public class LobbyClientTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly TcpListener lobbyServer = new TcpListener(IPAddress.Loopback, 10000);
         private Form1 form;
 
         public LobbyClientTests()
         {
             Directory.CreateDirectory(folder);
             Environment.CurrentDirectory = folder;
+            // Points the Main Server at this machine, as LF2Lobby014GUI.exe.config does for a run.
+            var settings = typeof(Form1).Assembly.GetType("LF2Lobby0._1._4_GUI.Properties.Settings").GetProperty("Default");
+            ((SettingsBase)settings.GetValue(null))["MainServerAddress"] = "127.0.0.1";
         }
 
         // Runs Form1 on its own UI thread, as Program's Application.Run does.
@@ -44,9 +53,68 @@ namespace Tests
 
         private string[] Status() => OnForm(() => Field<ListBox>("listBoxStatus").Items.Cast<string>().ToArray());
 
+        private static void Within20Seconds(Func<bool> done, string what)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(watch.ElapsedMilliseconds < 20000, what);
+                Thread.Sleep(50);
+            }
+        }
+
+        private void WaitForStatus(string line) =>
+            Within20Seconds(() => Status().Contains(line), $"no '{line}' in: " + string.Join(" | ", Status()));
+
+        // Fills in the form, clicks Create Game and plays the lobby server it connects to (the setting
+        // points the Main Server at 127.0.0.1), up to the answer to its version.
+        private Peer CreateGame(string gameName, string players, string versionAnswer)
+        {
+            OnForm(() =>
+            {
+                Field<TextBox>("txtUsername").Text = "bob";
+                Field<TextBox>("txtPassword").Text = "pw1";
+                Field<TextBox>("txtGameName").Text = gameName;
+                Field<ComboBox>("comboPlayers").SelectedItem = players;
+                Field<Button>("btnCreateGame").PerformClick();
+                return 0;
+            });
+            Within20Seconds(() => lobbyServer.Pending(), "the client did not connect to the lobby");
+            var lobby = new Peer(lobbyServer.AcceptSocket());
+            Assert.Equal(new byte[] { 1, 0, 1, 4, 0 }, lobby.Read(5));
+            Send(lobby, versionAnswer);
+            return lobby;
+        }
+
+        private static void Send(Peer peer, string message) => peer.Send(Encoding.UTF8.GetBytes(message));
+
+        private static void Expect(Peer lobby, int command, string text = "")
+        {
+            var message = new[] { (byte)command }.Concat(Encoding.UTF8.GetBytes(text)).ToArray();
+            Assert.Equal(message, lobby.Read(message.Length));
+        }
+
+        private static Peer SignInAndCreate(Peer lobby, string gameName, string players)
+        {
+            Expect(lobby, 3, ",bob,pw1\0");
+            Send(lobby, "bob,ok");
+            Expect(lobby, 5, $",{gameName},{players},\0");
+            Send(lobby, "ok");
+            Peer gameClient = null;
+            Within20Seconds(() =>
+            {
+                try { gameClient = Peer.Connect(12345); }
+                catch (SocketException) { }
+                return gameClient != null;
+            }, "the client did not open port 12345");
+            Expect(lobby, 7);
+            return gameClient;
+        }
+
         public void Dispose()
         {
             form?.Invoke(new MethodInvoker(form.Close));
+            lobbyServer.Stop();
         }
 
         [Fact]
@@ -83,6 +151,85 @@ namespace Tests
             });
             Assert.Equal(lines, Status());
             Assert.True(OnForm(() => Field<Panel>("setupPanel").Enabled));
+        }
+    
+        [Fact]
+        public void SignsInCreatesStartsAndRelaysAGame()
+        {
+            lobbyServer.Start();
+            Open();
+            var lobby = CreateGame("g1", "4", "ok");
+            var gameClient = SignInAndCreate(lobby, "g1", "4");
+            Assert.Equal("bob,pw1", File.ReadAllText("account.txt"));
+
+            Send(lobby, "ok,1:bob:1,2:guest2:0");
+            WaitForStatus("bob is ready .");
+            WaitForStatus("guest2 is not ready .");
+            Send(lobby, "allready");
+            Expect(lobby, 9);
+            Send(lobby, "start");
+            Assert.Equal("u can connect\0", Encoding.UTF8.GetString(gameClient.Read(14)));
+
+            // Each game-client packet goes to the lobby as bytes 4, 10, 12 and 13, a 0 sent as 0xFF.
+            var frame = Enumerable.Repeat((byte)2, 22).ToArray();
+            frame[4] = 5;
+            frame[10] = 0;
+            frame[13] = 1;
+            gameClient.Send(frame);
+            Assert.Equal(new byte[] { 5, 0xFF, 2, 1 }, lobby.Read(4));
+            // Anything but 7 bytes passes through, 0xFF back to 0.
+            lobby.Send(9, 0xFF, 8);
+            Assert.Equal(new byte[] { 9, 0, 8 }, gameClient.Read(3));
+
+            // 7 bytes are put in the client's last packet at 4-7, 10 and 12.
+            frame[13] = 2;
+            gameClient.Send(frame);
+            Assert.Equal(new byte[] { 5, 0xFF, 2, 2 }, lobby.Read(4));
+            lobby.Send(7, 0xFF, 0xFF, 0xFF, 3, 4, 1);
+            var expected = (byte[])frame.Clone();
+            expected[4] = 7;
+            expected[5] = expected[6] = expected[7] = 0;
+            expected[10] = 3;
+            expected[12] = 4;
+            Assert.Equal(expected, gameClient.Read(22));
+            Assert.DoesNotContain("The game appears to be out of sync!", Status());
+
+            frame[13] = 4;
+            gameClient.Send(frame);
+            lobby.Read(4);
+            lobby.Send(7, 0xFF, 0xFF, 0xFF, 3, 4, 2);
+            gameClient.Read(22);
+            WaitForStatus("The game appears to be out of sync!");
+        }
+
+        [Fact]
+        public void ReportsEachFailureAndCreatesAGameAgain()
+        {
+            lobbyServer.Start();
+            Open();
+            var lobby = CreateGame("g1", "2", "ok");
+            Expect(lobby, 3, ",bob,pw1\0");
+            Send(lobby, "bob,fail");
+            WaitForStatus("Invalid username/password or account is in use, please try again.");
+
+            lobby = CreateGame("g1", "2", "ok");
+            Expect(lobby, 3, ",bob,pw1\0");
+            Send(lobby, "bob,ok");
+            Expect(lobby, 5, ",g1,2,\0");
+            Send(lobby, "fail");
+            WaitForStatus("Unable to create game please try again.");
+
+            // The game client drops, twice: port 12345 must be free again for the second game.
+            for (int i = 0; i < 2; i++)
+            {
+                lobby = CreateGame("g1", "2", "ok");
+                SignInAndCreate(lobby, "g1", "2").Dispose();
+                WaitForStatus("Connection lost!");
+                Within20Seconds(() => OnForm(() => Field<Panel>("setupPanel").Enabled), "the form stays disabled");
+            }
+
+            CreateGame("g1", "2", "0.1.5");
+            WaitForStatus("This version is not compatible with this server!");
         }
     }
 }
