@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -20,6 +21,7 @@ namespace Tests
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly TcpListener lobbyServer = new TcpListener(IPAddress.Loopback, 10000);
+        private readonly List<Peer> peers = new List<Peer>();
         private Form1 form;
 
         public LobbyClientTests()
@@ -81,6 +83,7 @@ namespace Tests
             });
             Within20Seconds(() => lobbyServer.Pending(), "the client did not connect to the lobby");
             var lobby = new Peer(lobbyServer.AcceptSocket());
+            peers.Add(lobby);
             Assert.Equal(new byte[] { 1, 0, 1, 4, 0 }, lobby.Read(5));
             Send(lobby, versionAnswer);
             return lobby;
@@ -94,7 +97,7 @@ namespace Tests
             Assert.Equal(message, lobby.Read(message.Length));
         }
 
-        private static Peer SignInAndCreate(Peer lobby, string gameName, string players)
+        private Peer SignInAndCreate(Peer lobby, string gameName, string players)
         {
             Expect(lobby, 3, ",bob,pw1\0");
             Send(lobby, "bob,ok");
@@ -108,11 +111,15 @@ namespace Tests
                 return gameClient != null;
             }, "the client did not open port 12345");
             Expect(lobby, 7);
+            peers.Add(gameClient);
             return gameClient;
         }
 
+        // Form1 keeps its connections in static fields: the game's tasks must end before the next test.
         public void Dispose()
         {
+            peers.ForEach(peer => peer.Dispose());
+            Thread.Sleep(1000);
             form?.Invoke(new MethodInvoker(form.Close));
             lobbyServer.Stop();
         }
