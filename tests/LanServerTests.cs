@@ -35,15 +35,8 @@ namespace Tests
             server.StandardInput.Flush();
         }
 
-        private void WaitForLine(string line)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!Lines().Contains(line))
-            {
-                Assert.True(watch.ElapsedMilliseconds < 20000, $"no line '{line}' in:\n" + string.Join("\n", Lines()));
-                Thread.Sleep(50);
-            }
-        }
+        private void WaitForLine(string line) =>
+            Wait.Within20Seconds(() => Lines().Contains(line), $"no line '{line}' in:\n" + string.Join("\n", Lines()));
 
         private string[] Lines()
         {
@@ -83,7 +76,10 @@ namespace Tests
         public void Dispose()
         {
             if (server != null && !server.HasExited)
+            {
                 server.Kill();
+                server.WaitForExit();
+            }
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -55,18 +54,8 @@ namespace Tests
 
         private string[] Status() => OnForm(() => Field<ListBox>("listBoxStatus").Items.Cast<string>().ToArray());
 
-        private static void Within20Seconds(Func<bool> done, string what)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(watch.ElapsedMilliseconds < 20000, what);
-                Thread.Sleep(50);
-            }
-        }
-
         private void WaitForStatus(string line) =>
-            Within20Seconds(() => Status().Contains(line), $"no '{line}' in: " + string.Join(" | ", Status()));
+            Wait.Within20Seconds(() => Status().Contains(line), $"no '{line}' in: " + string.Join(" | ", Status()));
 
         // Fills in the form, clicks Create Game and plays the lobby server it connects to (the setting
         // points the Main Server at 127.0.0.1), up to the answer to its version.
@@ -81,7 +70,7 @@ namespace Tests
                 Field<Button>("btnCreateGame").PerformClick();
                 return 0;
             });
-            Within20Seconds(() => lobbyServer.Pending(), "the client did not connect to the lobby");
+            Wait.Within20Seconds(() => lobbyServer.Pending(), "the client did not connect to the lobby");
             var lobby = new Peer(lobbyServer.AcceptSocket());
             peers.Add(lobby);
             Assert.Equal(new byte[] { 1, 0, 1, 4, 0 }, lobby.Read(5));
@@ -104,7 +93,7 @@ namespace Tests
             Expect(lobby, 5, $",{gameName},{players},\0");
             Send(lobby, "ok");
             Peer gameClient = null;
-            Within20Seconds(() =>
+            Wait.Within20Seconds(() =>
             {
                 try { gameClient = Peer.Connect(12345); }
                 catch (SocketException) { }
@@ -232,7 +221,7 @@ namespace Tests
                 lobby = CreateGame("g1", "2", "ok");
                 SignInAndCreate(lobby, "g1", "2").Dispose();
                 WaitForStatus("Connection lost!");
-                Within20Seconds(() => OnForm(() => Field<Panel>("setupPanel").Enabled), "the form stays disabled");
+                Wait.Within20Seconds(() => OnForm(() => Field<Panel>("setupPanel").Enabled), "the form stays disabled");
             }
 
             CreateGame("g1", "2", "0.1.5");

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using Xunit;
 
 namespace Tests
 {
@@ -30,5 +32,19 @@ namespace Tests
         public void Send(params byte[] data) => Socket.Send(data);
 
         public void Dispose() => Socket.Close();
+    }
+
+    // Polls until done, failing the test after 20 seconds.
+    public static class Wait
+    {
+        public static void Within20Seconds(Func<bool> done, string what)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(watch.ElapsedMilliseconds < 20000, what);
+                Thread.Sleep(50);
+            }
+        }
     }
 }
