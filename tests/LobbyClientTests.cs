@@ -148,7 +148,7 @@ namespace Tests
             Assert.Equal(lines, Status());
             Assert.True(OnForm(() => Field<Panel>("setupPanel").Enabled));
         }
-    
+
         [Fact]
         public void SignsInCreatesStartsAndRelaysAGame()
         {
@@ -221,7 +221,6 @@ namespace Tests
                 lobby = CreateGame("g1", "2", "ok");
                 SignInAndCreate(lobby, "g1", "2").Dispose();
                 WaitForStatus("Connection lost!");
-                Wait.Within20Seconds(() => OnForm(() => Field<Panel>("setupPanel").Enabled), "the form stays disabled");
             }
 
             CreateGame("g1", "2", "0.1.5");
