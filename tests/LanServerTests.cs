@@ -102,7 +102,7 @@ namespace Tests
             listener.Stop();
             Assert.Null(NetworkUtils.GetProcessUsingTcpPort(port));
         }
-    
+
         [Fact]
         public void HostsPlayersMergingTheirFramesUntilOutOfSync()
         {
