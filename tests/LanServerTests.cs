@@ -104,6 +104,21 @@ namespace Tests
         }
 
         [Fact]
+        public void StopsWhenNoProcessCanBeNamedForTheTakenPort()
+        {
+            // Bound but not listening, so netstat names no process for the port; shared with none once bound.
+            using (var holder = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                holder.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                holder.Bind(new IPEndPoint(IPAddress.Any, 12345));
+                holder.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                StartServer("1\n");
+                WaitForLine("Unable to identify the process using port 12345");
+                WaitForLine("No spectators are connected, but if you keep this program open people can connect and watch your last game!");
+            }
+        }
+
+        [Fact]
         public void HostsPlayersMergingTheirFramesUntilOutOfSync()
         {
             StartServer("3\n");
@@ -156,6 +171,11 @@ namespace Tests
             var player = Join(out _, out var seed);
             var ticks = new List<byte[]> { Tick(player, 1), Tick(player, 2) };
 
+            // A spectator that does not answer the greeting is dropped; the next ones are still served.
+            var silent = Peer.Connect(12345);
+            silent.Read(14);
+            Assert.Empty(silent.Read(1));
+
             // Two spectators from one address, each served its own place in the recording.
             var spectators = new[] { Join(out var text, out var spectatorSeed), Join(out _, out var secondSeed) };
             Assert.Equal(CharacterSelect, text);
@@ -176,7 +196,8 @@ namespace Tests
             player.Dispose();
             WaitForLine("Connection lost!");
             WaitForLine("please wait, 2 spectators are currently connected.");
-            spectators[0].Dispose();
+            // Past the last recorded tick the spectator is dropped, not kept waiting for the ended game.
+            do spectators[0].Send(Frame(0, 1, 1, 0)); while (spectators[0].Read(22).Length == 22);
             WaitForLine("please wait, 1 spectators are currently connected.");
             spectators[1].Dispose();
             WaitForLine("No spectators are connected, but if you keep this program open people can connect and watch your last game!");
@@ -194,6 +215,25 @@ namespace Tests
             WaitForLine("Connection lost!");
             Thread.Sleep(500);
             Assert.Equal(replay, File.ReadAllBytes(Directory.GetFiles(folder, "replay*.txt").Single()));
+        }
+
+        [Fact]
+        public void SavesTheSeedWhenAPlayerLeavesBeforeTheFirstTick()
+        {
+            StartServer("2\n");
+            WaitForLine("Waiting for 2 players to connect!");
+            var player = Peer.Connect(12345);
+            var leaving = Peer.Connect(12345);
+            leaving.Read(14);
+            leaving.Socket.LingerState = new LingerOption(true, 0);
+            leaving.Dispose();
+            player.Read(14);
+            player.Send(Frame(0, 1, 1, 0));
+            player.Read(77);
+            var seed = player.Read(3001);
+            WaitForLine("Connection lost!");
+            Thread.Sleep(500);
+            Assert.Equal(seed, File.ReadAllBytes(Directory.GetFiles(folder, "replay*.txt").Single()));
         }
     }
 }

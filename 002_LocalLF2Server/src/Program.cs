@@ -34,18 +34,20 @@ namespace LocalLF2Server
     {
         static string heading = "Sam's Mini Lobby Server (2019-10-19 01:16)";
         static List<Socket> spectators = new List<Socket>();
+        static bool gameOver = false;
 
         static void Main(string[] args)
         {
-            List<byte[]> gamePackets = null;
+            var gamePackets = new List<byte[]>();
             try
             {
-                gamePackets = RunServer();
+                RunServer(gamePackets);
             }
             catch (Exception)
             {
-
+                Console.WriteLine("Connection lost!");
             }
+            gameOver = true;
             // The replay is written even after a lost connection or a sync failure, but only if at
             // least the seed packet was recorded. Since 214 adds the seed before any tick, a
             // server that never got past binding writes nothing.
@@ -64,7 +66,9 @@ namespace LocalLF2Server
                 Console.Clear();
                 Console.WriteLine(heading);
                 Console.WriteLine();
-                var connectedSpectators = spectators.Count(x => SocketUtils.IsConnected(x));
+                int connectedSpectators;
+                lock (spectators)
+                    connectedSpectators = spectators.Count(x => SocketUtils.IsConnected(x));
                 if (connectedSpectators > 0)
                     Console.WriteLine($"please wait, {connectedSpectators} spectators are currently connected.");
                 else
@@ -73,9 +77,8 @@ namespace LocalLF2Server
             }
         }
 
-        private static List<byte[]> RunServer()
+        private static List<byte[]> RunServer(List<byte[]> gamePackets)
         {
-            var gamePackets = new List<byte[]>();
             Console.WriteLine(heading);
             var port = 12345;
 
@@ -119,6 +122,7 @@ namespace LocalLF2Server
                     if (process == null)
                     {
                         Console.WriteLine($"Unable to identify the process using port {port}");
+                        return gamePackets;
                     }
                     else
                     {
@@ -181,13 +185,22 @@ namespace LocalLF2Server
                         // Spectators start at index 1 because index 0 of gamePackets is the seed
                         // packet, which is sent directly just below.
                         spectatorPacketIndex.Add(SocketUtils.SocketIdentifier(client), 1);
-                        spectators.Add(client);
-                        client.Send("u can connect\0".GetBytes());
-                        // The spectator's reply is read and discarded, which keeps the handshake
-                        // order the same as for players at 221.
-                        client.Receive(spectatorBuffer);
-                        client.Send(charSelect);
-                        client.Send(seedPacket);
+                        lock (spectators)
+                            spectators.Add(client);
+                        try
+                        {
+                            client.Send("u can connect\0".GetBytes());
+                            // The spectator's reply is read and discarded, which keeps the handshake
+                            // order the same as for players at 221.
+                            client.Receive(spectatorBuffer);
+                            client.Send(charSelect);
+                            client.Send(seedPacket);
+                        }
+                        catch (Exception)
+                        {
+                            // A spectator that fails the handshake is dropped, like one that fails below.
+                            client.Close();
+                        }
                     }
                     foreach (var spectator in spectators)
                     {
@@ -210,8 +223,10 @@ namespace LocalLF2Server
                                         spectatorPacketIndex[SocketUtils.SocketIdentifier(spectator)] = packetIndex + 1;
                                         // A spectator can never get ahead of the game. It waits
                                         // until the tick it asked for has been recorded, so
-                                        // spectators replay the match at the players' pace.
-                                        while (packetIndex >= gamePackets.Count)
+                                        // spectators replay the match at the players' pace. Once
+                                        // the game is over, a tick past the last one fails the
+                                        // Send below, which drops the spectator.
+                                        while (packetIndex >= gamePackets.Count && !gameOver)
                                         {
                                             await Task.Delay(100);
                                         }
@@ -223,7 +238,7 @@ namespace LocalLF2Server
                             {
                                 // Any failure while serving one spectator only drops that
                                 // spectator. The game loop is not affected.
-                                spectator.Disconnect(reuseSocket: true);
+                                spectator.Close();
                             }
                         });
                     }
