@@ -61,15 +61,7 @@ namespace Tests
         // points the Main Server at 127.0.0.1), up to the answer to its version.
         private Peer CreateGame(string gameName, string players, string versionAnswer)
         {
-            OnForm(() =>
-            {
-                Field<TextBox>("txtUsername").Text = "bob";
-                Field<TextBox>("txtPassword").Text = "pw1";
-                Field<TextBox>("txtGameName").Text = gameName;
-                Field<ComboBox>("comboPlayers").SelectedItem = players;
-                Field<Button>("btnCreateGame").PerformClick();
-                return 0;
-            });
+            ClickCreateGame(gameName, players);
             Wait.Within20Seconds(() => lobbyServer.Pending(), "the client did not connect to the lobby");
             var lobby = new Peer(lobbyServer.AcceptSocket());
             peers.Add(lobby);
@@ -77,6 +69,16 @@ namespace Tests
             Send(lobby, versionAnswer);
             return lobby;
         }
+
+        private void ClickCreateGame(string gameName, string players) => OnForm(() =>
+        {
+            Field<TextBox>("txtUsername").Text = "bob";
+            Field<TextBox>("txtPassword").Text = "pw1";
+            Field<TextBox>("txtGameName").Text = gameName;
+            Field<ComboBox>("comboPlayers").SelectedItem = players;
+            Field<Button>("btnCreateGame").PerformClick();
+            return 0;
+        });
 
         private static void Send(Peer peer, string message) => peer.Send(Encoding.UTF8.GetBytes(message));
 
@@ -201,9 +203,17 @@ namespace Tests
         [Fact]
         public void ReportsEachFailureAndCreatesAGameAgain()
         {
-            lobbyServer.Start();
             Open();
+            ClickCreateGame("g1", "2");
+            WaitForStatus("Unable to connect to the server, please try again.");
+
+            lobbyServer.Start();
             var lobby = CreateGame("g1", "2", "ok");
+            Expect(lobby, 3, ",bob,pw1\0");
+            lobby.Dispose();
+            WaitForStatus("Connection lost!");
+
+            lobby = CreateGame("g1", "2", "ok");
             Expect(lobby, 3, ",bob,pw1\0");
             Send(lobby, "bob,fail");
             WaitForStatus("Invalid username/password or account is in use, please try again.");

@@ -134,7 +134,16 @@ namespace LF2Lobby0._1._4_GUI
             listBoxStatus.Items.Add("Connecting please wait...");
             Task.Run(() =>
             {
-                mainServer = SocketFrame.CreateConnection(serverAddress, serverPort);
+                try
+                {
+                    mainServer = SocketFrame.CreateConnection(serverAddress, serverPort);
+                }
+                catch (Exception)
+                {
+                    ResetProgram();
+                    AddStatus("Unable to connect to the server, please try again.");
+                    return;
+                }
 
                 MainServerState = 1;
                 AddStatus("Connected, sending version information.");
@@ -164,6 +173,7 @@ namespace LF2Lobby0._1._4_GUI
                                 }
                                 else
                                 {
+                                    ResetProgram();
                                     AddStatus("This version is not compatible with this server!");
                                 }
                                 break;
@@ -234,6 +244,11 @@ namespace LF2Lobby0._1._4_GUI
                                             }
                                             catch (Exception)
                                             {
+                                                if (MainServerState == 0)
+                                                {
+                                                    // the lost server has already been reported
+                                                    break;
+                                                }
                                                 MainServerState = 0;
                                                 SocketFrame.CloseConnection(mainServer);
                                                 SocketFrame.CloseConnection(lf2);
@@ -339,6 +354,13 @@ namespace LF2Lobby0._1._4_GUI
                         break;
                     }
                 }
+
+                // the server has disconnected or sent a reply that could not be read
+                if (MainServerState != 0)
+                {
+                    ResetProgram();
+                    AddStatus("Connection lost!");
+                }
             });
         }
 
@@ -359,7 +381,7 @@ namespace LF2Lobby0._1._4_GUI
 
         private bool ValidateText(string text)
         {
-            return !(string.IsNullOrWhiteSpace(text) || text.Length > 14 || !System.Text.RegularExpressions.Regex.IsMatch(text, "[a-z0-9 ]", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
+            return !(string.IsNullOrWhiteSpace(text) || text.Length > 14 || !System.Text.RegularExpressions.Regex.IsMatch(text, "^[a-z0-9 ]+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
         }
 
         private bool ValidateGameText(string text)
