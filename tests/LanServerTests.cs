@@ -73,6 +73,13 @@ namespace Tests
             return player.Read(22);
         }
 
+        private byte[] ReplayOnceTheGameIsLost()
+        {
+            WaitForLine("Connection lost!");
+            Thread.Sleep(500);
+            return File.ReadAllBytes(Directory.GetFiles(folder, "replay*.txt").Single());
+        }
+
         public void Dispose()
         {
             if (server != null && !server.HasExited)
@@ -212,9 +219,7 @@ namespace Tests
             var replay = seed.Concat(Tick(player, 1)).Concat(Tick(player, 2)).ToArray();
             player.Socket.LingerState = new LingerOption(true, 0);
             player.Dispose();
-            WaitForLine("Connection lost!");
-            Thread.Sleep(500);
-            Assert.Equal(replay, File.ReadAllBytes(Directory.GetFiles(folder, "replay*.txt").Single()));
+            Assert.Equal(replay, ReplayOnceTheGameIsLost());
         }
 
         [Fact]
@@ -231,9 +236,7 @@ namespace Tests
             player.Send(Frame(0, 1, 1, 0));
             player.Read(77);
             var seed = player.Read(3001);
-            WaitForLine("Connection lost!");
-            Thread.Sleep(500);
-            Assert.Equal(seed, File.ReadAllBytes(Directory.GetFiles(folder, "replay*.txt").Single()));
+            Assert.Equal(seed, ReplayOnceTheGameIsLost());
         }
     }
 }

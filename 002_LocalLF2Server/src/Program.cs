@@ -51,7 +51,7 @@ namespace LocalLF2Server
             // The replay is written even after a lost connection or a sync failure, but only if at
             // least the seed packet was recorded. Since 214 adds the seed before any tick, a
             // server that never got past binding writes nothing.
-            if (gamePackets?.Any() == true)
+            if (gamePackets.Any())
             {
                 // UtcNow ticks make each replay name unique between runs, for example
                 // replay637070000000000000.txt.
