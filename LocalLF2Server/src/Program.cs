@@ -49,7 +49,7 @@ namespace LocalLF2Server
             }
             gameOver = true;
             // The replay is written even after a lost connection or a sync failure, but only if at
-            // least the seed packet was recorded. Since 214 adds the seed before any tick, a
+            // least the seed packet was recorded. Since RunServer adds the seed before any tick, a
             // server that never got past binding writes nothing.
             if (gamePackets.Any())
             {
@@ -172,7 +172,7 @@ namespace LocalLF2Server
                 while (true)
                 {
                     // This is rebuilt every pass so a spectator always gets the unmodified packet,
-                    // with none of the per-player edits made at 220.
+                    // with none of the per-player edits made in the players' handshake.
                     var charSelect = Encoding.UTF8.GetBytes("000011110000000000000000000000001__________2__________3__________4__________\0");
                     if (listener.Poll(0, SelectMode.SelectRead))
                     {
@@ -191,7 +191,7 @@ namespace LocalLF2Server
                         {
                             client.Send("u can connect\0".GetBytes());
                             // The spectator's reply is read and discarded, which keeps the handshake
-                            // order the same as for players at 221.
+                            // order the same as for players.
                             client.Receive(spectatorBuffer);
                             client.Send(charSelect);
                             client.Send(seedPacket);
@@ -285,7 +285,7 @@ namespace LocalLF2Server
                     {
                         var messageSize = gameSocket.Receive(defaultPacket);
                         // Valid input frames are 22 bytes, the same length as the merged packet
-                        // built at 262. If the retry also returns another size, gameData[i] keeps
+                        // built below. If the retry also returns another size, gameData[i] keeps
                         // last tick's values.
                         if (messageSize == 22)
                         {
