@@ -149,7 +149,7 @@ namespace LF2Lobby0._1._4_GUI
                 AddStatus("Connected, sending version information.");
 
                 // send initial packet
-                byte[] initialRequest = { 1, 0, 1, 4, 0x00 };  // 0.1.4 of program
+                byte[] initialRequest = { (byte)Command.Init, 0, 1, 4, 0x00 };  // 0.1.4 of program
                 mainServer.Send(initialRequest);
 
                 byte[] lastLf2Packet = null;
