@@ -245,7 +245,7 @@ namespace LocalLF2Server
                     await Task.Delay(10);
                 }
             });
-            var defaultPacket = new byte[256];
+            var playerBuffer = new byte[256];
 
             foreach (var gameSocket in gameSockets)
             {
@@ -263,7 +263,7 @@ namespace LocalLF2Server
                 // Each player gets their own copy of the character-select packet, with the byte at
                 // offset i+4 changed. Player order therefore matches accept order in gameSockets.
                 charSelect[i + 4] = 48;
-                gameSocket.Receive(defaultPacket);
+                gameSocket.Receive(playerBuffer);
                 gameSocket.Send(charSelect);
                 gameSocket.Send(seedPacket);
             }
@@ -283,22 +283,22 @@ namespace LocalLF2Server
                     var gameSocket = gameSockets[i];
                     try
                     {
-                        var messageSize = gameSocket.Receive(defaultPacket);
+                        var messageSize = gameSocket.Receive(playerBuffer);
                         // Valid input frames are 22 bytes, the same length as the merged packet
                         // built below. If the retry also returns another size, gameData[i] keeps
                         // last tick's values.
                         if (messageSize == 22)
                         {
-                            Array.Copy(defaultPacket, 0, gameData[i], 0, messageSize);
+                            Array.Copy(playerBuffer, 0, gameData[i], 0, messageSize);
                         }
                         else
                         {
                             //this happens sometimes and I'm not sure why, just resend first packet
-                            gameSocket.Send(defaultPacket.Take(messageSize).ToArray());
-                            messageSize = gameSocket.Receive(defaultPacket);
+                            gameSocket.Send(playerBuffer.Take(messageSize).ToArray());
+                            messageSize = gameSocket.Receive(playerBuffer);
                             if (messageSize == 22)
                             {
-                                Array.Copy(defaultPacket, 0, gameData[i], 0, messageSize);
+                                Array.Copy(playerBuffer, 0, gameData[i], 0, messageSize);
                             }
                         }
                     }
